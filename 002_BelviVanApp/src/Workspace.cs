@@ -9,6 +9,7 @@ using BelviVan.App.Dialogs;
 using SelnoNex.Core;
 using SelnoNex.Ssh;
 using SelnoNex.Terminal;
+using Avalonia.Platform.Storage;
 using Renci.SshNet;
 
 namespace BelviVan.App;
@@ -214,7 +215,7 @@ internal sealed class Workspace : Grid
     /// <summary>#27: подтверждение удаления.</summary>
     private async Task DeleteHost(SshHost host)
     {
-        var ok = await Msg.Show(_win, "Удалить «" + host.DisplayName + "»?", "Хост", buttons: true, error: true);
+        var ok = await Msg.Show(_win, "Удалить «" + host.DisplayName + "»?", "Хост", yesNo: true, danger: true);
         if (!ok) return;
         _store.Vault.Hosts.Remove(host);
         _store.Save();
@@ -359,7 +360,7 @@ internal sealed class Workspace : Grid
         var host = live.Host;
         var key = _store.Vault.FindKey(host.KeyId);
         // Passphrase-protected key: ask for the passphrase before connecting (#3).
-        if (key != null && (host.Auth == AuthKind.PrivateKey || host.Auth == AuthKind.KeyAndPassword) &&
+        if (key != null && (host.Auth == AuthKind.PrivateKey || host.Auth == AuthKind.KeyThenPassword) &&
             !await EnsureKeyPassphrase(key))
         {
             UpdateStatus(host.DisplayName + " · ключ «" + key.Name + "» не открыт");
@@ -369,7 +370,7 @@ internal sealed class Workspace : Grid
                 _tabs.Refresh();
                 return; // key is the only credential and the user did not unlock it
             }
-            key = null; // KeyAndPassword can continue with the password credential
+            key = null; // KeyThenPassword can continue with the password credential
         }
         // Yields one Background-priority dispatcher pass so the freshly added terminal gets a
         // layout; only then do ForceGrid and Cols/Rows reflect the real size sent as the initial
@@ -410,7 +411,7 @@ internal sealed class Workspace : Grid
             live.Tab.Alive = false;
             _tabs.Refresh();
             UpdateStatus("Ошибка · " + ex.Message);
-            await Msg.Show(_win, ex.Message, "SSH", error: true);
+            await Msg.Show(_win, ex.Message, "SSH", danger: true);
         }
     }
 
@@ -617,7 +618,7 @@ internal sealed class Workspace : Grid
             }
             catch (Exception ex)
             {
-                Avalonia.Threading.Dispatcher.UIThread.Post(() => Msg.Show(_win, "SFTP: " + ex.Message, "SFTP", error: true));
+                Avalonia.Threading.Dispatcher.UIThread.Post(() => Msg.Show(_win, "SFTP: " + ex.Message, "SFTP", danger: true));
             }
         });
     }
@@ -740,7 +741,7 @@ internal sealed class Workspace : Grid
             var msg = _store.ExportBackup(path);
             await Msg.Show(_win, "Сохранено:\n" + path + "\n" + msg + "\nОба файла нужно хранить вместе.", "Backup");
         }
-        catch (Exception ex) { await Msg.Show(_win, ex.Message, "Backup", error: true); }
+        catch (Exception ex) { await Msg.Show(_win, ex.Message, "Backup", danger: true); }
     }
 
     private void ApplyTerminalChrome()

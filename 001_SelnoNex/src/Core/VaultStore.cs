@@ -41,7 +41,7 @@ namespace SelnoNex.Core
         public string DataDirectory { get; }
         public string VaultPath { get { return Path.Combine(DataDirectory, "vault.tlr"); } }
         public string SealPath { get { return Path.Combine(DataDirectory, "vault.seal"); } }
-        public bool Exists { get { return File.Exists(VaultPath) && File.Exists(SealPath); } }
+        public bool Exists { get { return File.Exists(VaultPath); } }
         public bool IsUnlocked { get { return _vault != null; } }
         public Vault Vault { get { return _vault; } }
         public VaultHeader LockedHeader { get; private set; }

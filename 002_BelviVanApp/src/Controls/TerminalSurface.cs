@@ -429,10 +429,10 @@ internal sealed class TerminalSurface : Control
 
     private static TermKey ToTermKey(Key k) => k switch
     {
-        Key.Back => TermKey.Back, Key.Tab => TermKey.Tab, Key.Escape => TermKey.Esc,
+        Key.Back => TermKey.Backspace, Key.Tab => TermKey.Tab, Key.Escape => TermKey.Escape,
         Key.Return => TermKey.Enter, Key.Up => TermKey.Up, Key.Down => TermKey.Down,
         Key.Left => TermKey.Left, Key.Right => TermKey.Right, Key.Home => TermKey.Home,
-        Key.End => TermKey.End, Key.Insert => TermKey.Insert, Key.Delete => TermKey.Del,
+        Key.End => TermKey.End, Key.Insert => TermKey.Insert, Key.Delete => TermKey.Delete,
         Key.PageUp => TermKey.PageUp, Key.PageDown => TermKey.PageDown,
         _ => (k >= Key.F1 && k <= Key.F12) ? (TermKey)((int)TermKey.F1 + (k - Key.F1)) : TermKey.None,
     };
@@ -501,7 +501,7 @@ internal sealed class TerminalSurface : Control
         {
             bytes = System.Text.Encoding.UTF8.GetBytes(esc);
             // Alt+Backspace becomes Ctrl+W, deleting the previous word.
-            if (alt && tk == TermKey.Back) bytes = new byte[] { 0x17 };
+            if (alt && tk == TermKey.Backspace) bytes = new byte[] { 0x17 };
             else if (alt && (tk == TermKey.Left || tk == TermKey.Right))
                 bytes = System.Text.Encoding.UTF8.GetBytes(tk == TermKey.Left ? "\x1bb" : "\x1bf"); // Word-navigation
         }

@@ -62,7 +62,7 @@ internal class DialogWindow : Window
     /// show; an exception's message is shown the same way. When result is null or returns null, the
     /// dialog closes with true.
     /// </summary>
-    protected void Finish(string okText, Func<Task<string?>>? validate, Func<object?> result, bool danger = false)
+    protected void Finish(string okText, Func<Task<string?>>? validate, Func<object?>? result = null, bool danger = false)
     {        Body.Children.Add(_error);
 
         var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,16,*"), Margin = new Avalonia.Thickness(0, 8, 0, 0) };

@@ -137,11 +137,11 @@ internal sealed class UnlockView : Backdrop
         if (!_go.IsEnabled) return;
         var pass = _pass.Text ?? "";
         // Minimum length of 4 characters applies both to creating a vault and to unlocking one.
-        if (pass.Length < 4) { await Msg.Show(Owner, "Пароль не короче 4 символов.", "Пароль", error: false); return; }
+        if (pass.Length < 4) { await Msg.Show(Owner, "Пароль не короче 4 символов.", "Пароль", danger: false); return; }
 
         if (_firstRun)
         {
-            if (pass != (_pass2.Text ?? "")) { await Msg.Show(Owner, "Пароли не совпадают.", "Пароль", error: false); return; }
+            if (pass != (_pass2.Text ?? "")) { await Msg.Show(Owner, "Пароли не совпадают.", "Пароль", danger: false); return; }
             // Text that cannot be parsed, or the value 0, falls back to 5. The result is then
             // clamped to 2..20, so "1" becomes 2 and "99" becomes 20.
             int max; int.TryParse(_attempts.Text, out max); if (max == 0) max = 5;
@@ -157,7 +157,7 @@ internal sealed class UnlockView : Backdrop
                 await System.Threading.Tasks.Task.Run(() => _store.Create(pass, wipe, max));
                 _unlocked();
             }
-            catch (System.Exception ex) { _go.IsEnabled = true; await Msg.Show(Owner, "Не удалось создать хранилище: " + ex.Message, "Ошибка", error: true); }
+            catch (System.Exception ex) { _go.IsEnabled = true; await Msg.Show(Owner, "Не удалось создать хранилище: " + ex.Message, "Ошибка", danger: true); }
             return;
         }
 
@@ -178,21 +178,21 @@ internal sealed class UnlockView : Backdrop
                 // The remaining count is floored at 0 so an overshooting counter never shows a
                 // negative number.
                 string left = (h != null && h.WipeEnabled) ? "\nОсталось попыток: " + System.Math.Max(0, h.MaxFailedAttempts - h.FailedAttempts) : "";
-                await Msg.Show(Owner, "Неверный пароль." + left, "Вход", error: true);
+                await Msg.Show(Owner, "Неверный пароль." + left, "Вход", danger: true);
                 _hint.Text = HintForExisting();
                 _pass.Text = "";
                 _pass.Focus(Avalonia.Input.NavigationMethod.Unspecified);
                 break;
             case UnlockResult.Wiped:
-                await Msg.Show(Owner, "Слишком много неверных попыток. Хранилище уничтожено.", "Очистка", error: true);
+                await Msg.Show(Owner, "Слишком много неверных попыток. Хранилище уничтожено.", "Очистка", danger: true);
                 // After a wipe there is nothing left to unlock, so the owning window is closed.
                 Owner?.Close();
                 break;
-            case UnlockResult.ChainCorrupted:
-                await Msg.Show(Owner, "Нет пары vault.seal или она от другого хранилища. Скопируйте всю папку data целиком.", "Связка файлов", error: true);
+            case UnlockResult.SealMismatch:
+                await Msg.Show(Owner, "Нет пары vault.seal или она от другого хранилища. Скопируйте всю папку data целиком.", "Связка файлов", danger: true);
                 break;
             default:
-                await Msg.Show(Owner, "Хранилище повреждено.", "Ошибка", error: true);
+                await Msg.Show(Owner, "Хранилище повреждено.", "Ошибка", danger: true);
                 break;
         }
     }
