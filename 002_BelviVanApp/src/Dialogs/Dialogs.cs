@@ -142,7 +142,6 @@ internal sealed class HostEditDialog : DialogWindow
         ((Border)Content!).Child = null;        // тело появится внутри прокрутки
         var border = (Border)Content;
         var scroll = new ScrollViewer { Content = Body, Padding = new Thickness(0, 0, 12, 0) };
-        border.Child = scroll;
 
         _name = AddField("Имя", Host.Name, false, "Необязательно");
         _name.Name = "HostName";
@@ -212,6 +211,8 @@ internal sealed class HostEditDialog : DialogWindow
         var site = Skin.SiteLink();
         site.Margin = new Thickness(0, 14, 0, 0);
         Body.Children.Add(site);
+        // Attached only now: Name can't be set on a control that is already in a styled tree.
+        border.Child = scroll;
         FocusOnOpen(host is null ? _address : _name);
     }
 
