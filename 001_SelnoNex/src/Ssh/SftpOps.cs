@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.IO;
+using System.Reflection;
 using Renci.SshNet;
 using Renci.SshNet.Sftp;
 
@@ -92,7 +93,8 @@ internal static class SftpOps
     public static void Rename(SftpOperation op, RemoteEntry entry, string to, string name)
     {
         op.CurrentName = entry.Name;
-        op.Client.RenameFile(entry.FullName, to);
+        if (entry.IsSymbolicLink) OnLinkItself(op.Client, "RequestRename", entry.FullName, to);
+        else op.Client.RenameFile(entry.FullName, to);
         op.Summary = "«" + entry.Name + "» → «" + name + "»";
     }
 
@@ -105,22 +107,33 @@ internal static class SftpOps
             op.Token.ThrowIfCancellationRequested();
             op.CurrentName = e.Name;
             op.Report(op.Label + " · " + e.Name, op.Count / (double)Math.Max(1, op.TotalFiles));
-            DeleteOne(op, e.FullName, e.IsDirectory && !e.IsSymbolicLink);
+            DeleteOne(op, e.FullName, e.IsDirectory, e.IsSymbolicLink);
             op.Count++;
         }
         op.Summary = "Удалено: " + op.Count;
     }
 
-    private static void DeleteOne(SftpOperation op, string path, bool directory)
+    private static void DeleteOne(SftpOperation op, string path, bool directory, bool link)
     {
+        if (link) { OnLinkItself(op.Client, "RequestRemove", path); return; }
         if (!directory) { op.Client.DeleteFile(path); return; }
         foreach (var f in op.Client.ListDirectory(path))
         {
             if (f.Name == "." || f.Name == "..") continue;
             op.Token.ThrowIfCancellationRequested();
-            DeleteOne(op, f.FullName, f.IsDirectory && !f.IsSymbolicLink);
+            DeleteOne(op, f.FullName, f.IsDirectory, f.IsSymbolicLink);
         }
         op.Client.DeleteDirectory(path);
+    }
+
+    /// <summary>
+    /// SftpClient resolves a path through links before it removes or renames it, so it would act
+    /// on the link's target; for a link itself the SFTP session's own request is sent as it is.
+    /// </summary>
+    private static void OnLinkItself(SftpClient client, string request, params object[] args)
+    {
+        var field = typeof(SftpClient).GetField("_sftpSession", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        field.FieldType.GetMethod(request)!.Invoke(field.GetValue(client), BindingFlags.DoNotWrapExceptions, null, args, null);
     }
 
     /// <summary>Each pair is a remote file or folder and the local path it is saved as.</summary>
