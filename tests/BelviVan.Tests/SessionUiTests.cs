@@ -13,21 +13,6 @@ namespace BelviVan.Tests;
 /// <summary>Terminal tabs, snippets, recording, SFTP and key sign-in through the workspace.</summary>
 public class SessionUiTests
 {
-    private static async Task<MainWindow> Unlocked(Action<Vault> fill)
-    {
-        NewRoot();
-        var store = new VaultStore();
-        store.Create("master", false, 5);
-        fill(store.Vault);
-        store.Save();
-        var win = new MainWindow();
-        win.Show();
-        Named<TextBox>(win, "MasterPassword").Text = "master";
-        Click(Named<Button>(win, "UnlockButton"));
-        await Until(() => win.Workspace != null);
-        return win;
-    }
-
     private static string Screen(TermView v) => string.Join("\n", Enumerable.Range(0, v.Rows)
         .Select(y => new string(Enumerable.Range(0, v.Cols).Select(x => v.CellAtView(x, y).Char).ToArray()).TrimEnd()));
 

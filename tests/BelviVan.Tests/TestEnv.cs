@@ -38,6 +38,22 @@ public static class TestEnv
         Auth = auth,
     };
 
+    /// <summary>A new vault filled by the test, opened through the unlock screen.</summary>
+    internal static async Task<BelviVan.App.MainWindow> Unlocked(Action<Vault> fill)
+    {
+        NewRoot();
+        var store = new VaultStore();
+        store.Create("master", false, 5);
+        fill(store.Vault);
+        store.Save();
+        var win = new BelviVan.App.MainWindow();
+        win.Show();
+        Named<TextBox>(win, "MasterPassword").Text = "master";
+        Click(Named<Button>(win, "UnlockButton"));
+        await Until(() => win.Workspace != null);
+        return win;
+    }
+
     /// <summary>Runs the dispatcher until the condition holds (UI tests).</summary>
     public static async Task Until(Func<bool> condition, int seconds = 20)
     {

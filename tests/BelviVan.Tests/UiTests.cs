@@ -15,18 +15,6 @@ namespace BelviVan.Tests;
 /// <summary>The vault jobs as a user runs them: MainWindow with its unlock view and workspace.</summary>
 public class UiTests
 {
-    private static async Task<MainWindow> Unlocked(bool wipe = false, int max = 5)
-    {
-        NewRoot();
-        new VaultStore().Create("master", wipe, max);
-        var win = new MainWindow();
-        win.Show();
-        Named<TextBox>(win, "MasterPassword").Text = "master";
-        Click(Named<Button>(win, "UnlockButton"));
-        await Until(() => win.Workspace != null);
-        return win;
-    }
-
     private static async Task<string> Submit(MainWindow win, string password)
     {
         int before = win.OwnedWindows.Count;
@@ -101,7 +89,7 @@ public class UiTests
     [AvaloniaFact]
     public async Task HostsAreAddedEditedDuplicatedSearchedAndDeleted()
     {
-        var win = await Unlocked();
+        var win = await Unlocked(_ => { });
         var ws = win.Workspace!;
         ws.EditHost(null);
         var dlg = Dialog(win);
@@ -146,7 +134,7 @@ public class UiTests
     [AvaloniaFact]
     public async Task SettingsAreSavedAppliedAndANewPasswordRelocks()
     {
-        var win = await Unlocked();
+        var win = await Unlocked(_ => { });
         win.OpenSettings();
         var dlg = Dialog(win);
         var boxes = dlg.GetLogicalDescendants().OfType<TextBox>().ToList();
@@ -181,7 +169,7 @@ public class UiTests
     [AvaloniaFact]
     public async Task LockButtonAndCtrlLReturnToTheUnlockScreen()
     {
-        var win = await Unlocked();
+        var win = await Unlocked(_ => { });
         Click(win.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == "Блок"));
         Assert.IsType<UnlockView>(win.Content);
         Assert.Null(win.Store!.Vault);
