@@ -47,6 +47,45 @@ public class SessionUiTests
     }
 
     [AvaloniaFact]
+    public async Task AutoConnectHostsConnectAtStartAndLockEndsEverySession()
+    {
+        var auto = SshHost();
+        auto.AutoConnect = true;
+        var win = await Unlocked(v => { v.Hosts.Add(auto); v.Hosts.Add(SshHost()); });
+        var live = win.Workspace!.Sessions.Single();
+        Assert.Equal(auto.Id, live.Host.Id);
+        await Until(() => live.Tab.Alive && live.Ssh.IsConnected);
+
+        win.Lock();
+        Assert.False(live.Ssh.IsConnected);
+        Assert.True(live.Closed);
+        win.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task SnippetEditorAddsMovesDeletesAndSaves()
+    {
+        var win = await Unlocked(_ => { });
+        win.Workspace!.EditSnippets();
+        await Until(() => win.OwnedWindows.Count == 1);
+        var dlg = Dialog(win);
+        Button B(string text) => dlg.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == text);
+        var list = dlg.GetLogicalDescendants().OfType<ListBox>().Single();
+        Click(B("+ Добавить"));
+        var command = dlg.GetLogicalDescendants().OfType<TextBox>().First(t => t.AcceptsReturn);
+        command.Text = "uptime";
+        await Until(() => ((Snippet)list.SelectedItem!).Command == "uptime");
+        Click(B("▲  Выше"));
+        list.SelectedIndex = 0;
+        Click(B("Удалить"));
+        Click(B("Сохранить"));
+        await Until(() => win.OwnedWindows.Count == 0);
+        Assert.Equal(new[] { "Диск", "Память", "Новый сниппет", "Процессы" }, win.Store!.Vault.Snippets.Select(s => s.Name));
+        Assert.Equal(6, Named<ComboBox>(win, "Snippets").ItemCount);
+        win.Close();
+    }
+
+    [AvaloniaFact]
     public async Task WrongPasswordLeavesTheTabDeadAndShowsTheError()
     {
         var win = await Unlocked(v => v.Hosts.Add(SshHost(password: "wrong-password")));
