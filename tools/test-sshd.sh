@@ -43,6 +43,11 @@ if [ -f "$STATE/sshd.pid" ] && kill -0 "$(cat "$STATE/sshd.pid")" 2>/dev/null; t
   kill "$(cat "$STATE/sshd.pid")"; sleep 0.5
 fi
 /usr/sbin/sshd -f "$STATE/sshd_config" -E "$STATE/sshd.log"
+for _ in $(seq 50); do
+  (exec 3<>"/dev/tcp/$HOST/$PORT") 2>/dev/null && break
+  sleep 0.1
+done
+(exec 3<>"/dev/tcp/$HOST/$PORT") 2>/dev/null || { echo "sshd is not listening on $HOST:$PORT (see $STATE/sshd.log)" >&2; exit 1; }
 
 echo "export BELVIVAN_SSH_HOST=$HOST"
 echo "export BELVIVAN_SSH_PORT=$PORT"
