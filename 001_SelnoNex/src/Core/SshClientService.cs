@@ -89,10 +89,7 @@ namespace SelnoNex.Core
                 throw new InvalidOperationException("Для хоста «" + _host.DisplayName + "» не выбран SSH-ключ.");
             if (_host.Auth != AuthKind.PrivateKey)
                 methods.Add(new PasswordAuthenticationMethod(_host.Username, _host.Password ?? ""));
-            return new ConnectionInfo(_host.Address, _host.Port, _host.Username, methods.ToArray())
-            {
-                Timeout = TimeSpan.FromSeconds(15)
-            };
+            return new ConnectionInfo(_host.Address, _host.Port, _host.Username, methods.ToArray());
         }
 
         private void ReadLoop()
