@@ -181,4 +181,21 @@ public class UiTests
         Assert.IsType<UnlockView>(win.Content);
         win.Close();
     }
+
+    [AvaloniaFact]
+    public async Task TerminalCopiesItsSelectionAndPastesIntoTheSession()
+    {
+        var surface = new BelviVan.App.Controls.TerminalSurface();
+        var win = new Window { Content = surface, Width = 600, Height = 300 };
+        win.Show();
+        var sent = new List<string>();
+        surface.DataReady += d => sent.Add(System.Text.Encoding.UTF8.GetString(d));
+        surface.Feed(System.Text.Encoding.UTF8.GetBytes("hello world\x1b[?2004h"), 19);
+        Assert.True(surface.View.SelectWord(7, 0));
+        await surface.CopySelection();
+        surface.View.ClearSelection();
+        await surface.Paste();
+        Assert.Equal("\x1b[200~world\x1b[201~", sent.Single());
+        win.Close();
+    }
 }
