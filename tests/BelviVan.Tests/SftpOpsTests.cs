@@ -8,6 +8,7 @@ namespace BelviVan.Tests;
 public class SftpOpsTests : IDisposable
 {
     private readonly SftpClient _client;
+    private readonly string _home;
     private readonly string _remote;
     private readonly string _local = Directory.CreateTempSubdirectory("sftp-").FullName;
 
@@ -15,13 +16,14 @@ public class SftpOpsTests : IDisposable
     {
         _client = new SftpClient(Env("BELVIVAN_SSH_HOST"), int.Parse(Env("BELVIVAN_SSH_PORT")), Env("BELVIVAN_SSH_USER"), Env("BELVIVAN_SSH_PASSWORD"));
         _client.Connect();
-        _remote = _client.WorkingDirectory + "/t-" + Guid.NewGuid().ToString("N")[..8];
+        _home = _client.WorkingDirectory;
+        _remote = _home + "/t-" + Guid.NewGuid().ToString("N")[..8];
         _client.CreateDirectory(_remote);
     }
 
     public void Dispose()
     {
-        using (var op = Op()) SftpOps.Delete(op, SftpOps.List(_client, _client.WorkingDirectory, out _).Where(e => e.FullName == _remote).ToList());
+        using (var op = Op()) SftpOps.Delete(op, SftpOps.List(_client, _home, out _).Where(e => e.FullName == _remote).ToList());
         _client.Dispose();
         Directory.Delete(_local, true);
     }
