@@ -53,7 +53,9 @@ public class TerminalTests
         Assert.Equal('!', b.Get(3, 0).Char);
         // A C1 CSI encoded as UTF-8 prints nothing and eats no text; a cut sequence is dropped.
         v.Feed(new byte[] { 0xC2, 0x9B, (byte)'a', 0xE2, 0x82, (byte)'b' }, 6);
-        Assert.Equal("я😀!ab", v.SelectedTextOf(0, 0, 19, 0));
+        v.BeginSelection(0, 0);
+        v.ExtendSelection(19, 0);
+        Assert.Equal("я😀!ab", v.SelectedText);
     }
 
     [Fact]
@@ -111,15 +113,5 @@ public class TerminalTests
         Assert.Equal("\x1b[200~a\rb\x1b[201~", Encoding.UTF8.GetString(TermInput.EncodePaste("a\r\nb", true)));
         Assert.Equal("a\rb", Encoding.UTF8.GetString(TermInput.EncodePaste("a\nb", false)));
         Assert.Equal("ok ю", Encoding.UTF8.GetString(TermInput.EncodeTyped("o\u0001k\u007f \uf700ю")));
-    }
-}
-
-internal static class TermViewTestExtensions
-{
-    public static string SelectedTextOf(this TermView v, int x1, int y1, int x2, int y2)
-    {
-        v.BeginSelection(x1, y1);
-        v.ExtendSelection(x2, y2);
-        return v.SelectedText;
     }
 }

@@ -81,7 +81,6 @@ namespace SelnoNex.Core
         {
             var copy = (SshHost)MemberwiseClone();
             copy.Id = Guid.NewGuid().ToString("N");
-            copy.LastConnectedUtc = null;
             return copy;
         }
     }
