@@ -11,8 +11,9 @@ internal static class AppInfo
 
     /// <summary>
     /// Per-user data root: the system's application-data folder (on Linux $XDG_CONFIG_HOME or
-    /// ~/.config) plus "BelviVan".
+    /// ~/.config, also when it does not exist yet) plus "BelviVan".
     /// </summary>
     public static string DefaultRoot() =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "BelviVan");
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData,
+            Environment.SpecialFolderOption.DoNotVerify), "BelviVan");
 }
