@@ -78,7 +78,20 @@ public class SessionUiTests
         Click(B("▲  Выше"));
         list.SelectedIndex = 0;
         Click(B("Удалить"));
-        Click(B("Сохранить"));
+        Click(B("+ Добавить"));
+        // A snippet without a command asks first: "Нет" keeps the editor open, "Да" saves without it.
+        async Task Answer(string answer)
+        {
+            Click(B("Сохранить"));
+            await Until(() => dlg.OwnedWindows.Count == 1);
+            Assert.Contains("Сниппеты без команды (1)", Texts(Dialog(dlg)));
+            Click(Dialog(dlg).GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == answer));
+            await Until(() => dlg.OwnedWindows.Count == 0);
+        }
+        await Answer("Нет");
+        await Task.Delay(300);
+        Assert.True(dlg.IsVisible);
+        await Answer("Да");
         await Until(() => win.OwnedWindows.Count == 0);
         Assert.Equal(new[] { "Диск", "Память", "Новый сниппет", "Процессы" }, win.Store!.Vault.Snippets.Select(s => s.Name));
         Assert.Equal(6, Named<ComboBox>(win, "Snippets").ItemCount);

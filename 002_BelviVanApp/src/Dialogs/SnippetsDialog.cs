@@ -215,7 +215,7 @@ internal sealed class SnippetsDialog : DialogWindow
         int dropped = _items.Count - result.Count;
         // An empty string is returned when the user declines, and null after a save.
         if (dropped > 0 && !await Msg.Show(this, $"Сниппеты без команды ({dropped}) не сохранятся. Продолжить?",
-            "Сниппеты", danger: true)) return "";
+            "Сниппеты", yesNo: true, danger: true)) return "";
         _store.Vault.Snippets = result;
         _store.Save();
         return null;

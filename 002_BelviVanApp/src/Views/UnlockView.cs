@@ -185,8 +185,9 @@ internal sealed class UnlockView : Backdrop
                 break;
             case UnlockResult.Wiped:
                 await Msg.Show(Owner, "Слишком много неверных попыток. Хранилище уничтожено.", "Очистка", danger: true);
-                // After a wipe there is nothing left to unlock, so the owning window is closed.
-                Owner?.Close();
+                // After a wipe there is nothing left to unlock, so the owning window is closed,
+                // posted so that the message window has finished closing and the app can end.
+                Dispatcher.UIThread.Post(() => Owner?.Close());
                 break;
             case UnlockResult.SealMismatch:
                 await Msg.Show(Owner, "Нет пары vault.seal или она от другого хранилища. Скопируйте всю папку data целиком.", "Связка файлов", danger: true);
