@@ -42,7 +42,7 @@ public class SessionUiTests
 
         ws.CloseCurrentTab();
         Assert.Empty(ws.Sessions);
-        Assert.False(live.Ssh.IsConnected);
+        await Until(() => !live.Ssh.IsConnected);   // the session is disposed off the UI thread
         win.Close();
     }
 
