@@ -3,11 +3,9 @@
 # PuTTY tools), builds, and runs every test.
 set -euo pipefail
 cd "$(dirname "$0")/.."
-need=()
-[ -x /usr/sbin/sshd ] || need+=(openssh-server)
-command -v puttygen >/dev/null || need+=(putty-tools)
-if [ ${#need[@]} -gt 0 ]; then
-  apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}"
+# test-sshd.sh installs the server itself.
+if ! command -v puttygen >/dev/null; then
+  apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq putty-tools
 fi
 eval "$(bash tools/test-sshd.sh)"
 dotnet test BelviVan.sln

@@ -127,27 +127,10 @@ namespace SelnoNex.Core
             return (key.ToString() + " " + Convert.ToBase64String(PublicBlob(key)) + " " + name).TrimEnd();
         }
 
+        /// <summary>The key's public blob, as SSH.NET sends it to a server.</summary>
         private static byte[] PublicBlob(Key key)
         {
-            var w = new MemoryStream();
-            WriteString(w, Encoding.ASCII.GetBytes(key.ToString()));
-            switch (key)
-            {
-                case RsaKey rsa:
-                    WriteMpint(w, rsa.Exponent);
-                    WriteMpint(w, rsa.Modulus);
-                    break;
-                case ED25519Key ed:
-                    WriteString(w, ed.PublicKey);
-                    break;
-                case EcdsaKey ec:
-                    WriteString(w, Encoding.ASCII.GetBytes(Curve(ec)));
-                    WriteString(w, EcPoint(ec.Ecdsa.ExportParameters(false)));
-                    break;
-                default:
-                    throw new NotSupportedException("Тип ключа не поддерживается: " + key);
-            }
-            return w.ToArray();
+            return new KeyHostAlgorithm(key.ToString(), key).Data;
         }
 
         private static string Pkcs1Pem(RsaKey rsa)
