@@ -25,6 +25,8 @@ public class TerminalTests
         Assert.True(b.Get(2, 0).Inverse && b.Get(2, 0).Underline);
         Assert.Equal((7, 0, false), (b.Get(3, 0).Fg, b.Get(3, 0).Bg, b.Get(3, 0).Bold));
         Assert.Equal(2, b.Get(4, 0).Fg);   // direct RGB is skipped, the colour after it applies
+        b = Fed("\x1b[2 q\x1b[4:3mF").Buffer;   // cursor shape (intermediate byte), colon sub-parameter
+        Assert.True(b.Get(0, 0).Char == 'F' && b.Get(0, 0).Underline);
     }
 
     [Fact]
@@ -61,17 +63,22 @@ public class TerminalTests
     [Fact]
     public void ScrollRegionAltScreenTitleAndModes()
     {
-        var v = Fed("\x1b]0;my title\x07top\x1b[2;4r\x1b[4;1Hx\r\ny\r\nz");
+        var v = Fed("\x1b]0;my title\x07top\x1b[2;4r\x1b[4;1Hx\r\ny\r\nz", rows: 12);
         var b = v.Buffer;
         Assert.Equal("my title", b.WindowTitle);
         Assert.Equal(("top", "y", "z"), (Row(b, 0), Row(b, 2), Row(b, 3)));
+        v.Feed("\x1b]2;Мир\x1b\\");
+        Assert.Equal("Мир", b.WindowTitle);
 
-        v.Feed("\x1b[?1049h\x1b[?1h\x1b[?2004hALT");
+        v.Feed("\x1b[r\x1b[11;1H\x1b[?1049h\x1b[?1h\x1b[?2004hALT");
         Assert.True(b.AltScreen && b.ApplicationCursorKeys && b.BracketedPaste);
         Assert.Equal("ALT", Row(b, 0));
-        v.Feed("\x1b[?1049l");
+        v.Feed(string.Concat(Enumerable.Repeat("\r\n", 12)));
+        Assert.Equal(0, b.HistoryCount);   // neither region nor alternate-screen scrolling is history
+        v.Resize(20, 8);
+        v.Feed("\x1b[?1049l!");           // the cursor saved on row 11 comes back inside 8 rows
         Assert.False(b.AltScreen);
-        Assert.Equal("top", Row(b, 0));
+        Assert.Equal(("top", "!"), (Row(b, 0), Row(b, 7)));
     }
 
     [Fact]
@@ -82,8 +89,8 @@ public class TerminalTests
         Assert.Equal(5, v.Buffer.HistoryCount);
         v.ScrollView(3);
         v.Feed("more\r\n");
-        Assert.Equal(3, v.ViewOffset);                // scrolled back: new output doesn't yank the view
-        Assert.Equal("line3", new string(Enumerable.Range(0, 5).Select(x => v.CellAtView(x, 0).Char).ToArray()));
+        Assert.Equal(4, v.ViewOffset);                // scrolled back: new output doesn't move the view
+        Assert.Equal("line2", new string(Enumerable.Range(0, 5).Select(x => v.CellAtView(x, 0).Char).ToArray()));
         v.ScrollToBottom();
 
         v.Clear();
@@ -112,6 +119,7 @@ public class TerminalTests
         Assert.Null(TermInput.CtrlChar('1'));
         Assert.Equal("\x1b[200~a\rb\x1b[201~", Encoding.UTF8.GetString(TermInput.EncodePaste("a\r\nb", true)));
         Assert.Equal("a\rb", Encoding.UTF8.GetString(TermInput.EncodePaste("a\nb", false)));
+        Assert.Equal("\x1b[200~[31mred[0m\x1b[201~", Encoding.UTF8.GetString(TermInput.EncodePaste("\x1b[31mred\x1b[0m", true)));
         Assert.Equal("ok ю", Encoding.UTF8.GetString(TermInput.EncodeTyped("o\u0001k\u007f \uf700ю")));
     }
 }

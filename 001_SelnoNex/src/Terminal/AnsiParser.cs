@@ -22,7 +22,8 @@ internal sealed class AnsiParser
     private readonly List<int> _params = new();
     private int _curParam = -1;
     private bool _csiQ;        // '?' prefix seen
-    private char _csiPrivate;  // '>', '=' or '!' prefix
+    private char _csiPrivate;  // '>' or '=' prefix, or an intermediate byte (' ', '!', '$', ...)
+    private bool _csiSub;      // inside colon sub-parameters (SGR 4:3, 38:2::r:g:b)
     private readonly System.Text.StringBuilder _osc = new();
 
     // Streaming UTF-8 decode: an SSH channel read can end mid-codepoint and
@@ -63,11 +64,15 @@ internal sealed class AnsiParser
                 // would trigger the parser's 7-bit C1 CSI handling and eat text
                 // -- and surrogate-half code points.
                 if (cp >= min && cp >= 0xA0 && cp <= 0x10FFFF && !(cp >= 0xD800 && cp <= 0xDFFF))
-                    _buf.PutCodepoint(cp);
+                {
+                    // An OSC string (window title) takes the character instead of the screen.
+                    if (_state != State.Osc) _buf.PutCodepoint(cp);
+                    else if (_osc.Length < 2048) _osc.Append(char.ConvertFromUtf32(cp));
+                }
             }
             return;
         }
-        if (_state == State.Ground && b is >= 0xC2 and <= 0xF4)
+        if (_state is State.Ground or State.Osc && b is >= 0xC2 and <= 0xF4)
         {
             _utfLen = b < 0xE0 ? 2 : (b < 0xF0 ? 3 : 4);
             _utfNeed = _utfLen - 1;
@@ -132,6 +137,7 @@ internal sealed class AnsiParser
                 _curParam = -1;
                 _csiQ = false;
                 _csiPrivate = '\0';
+                _csiSub = false;
                 return;
             case ']':
                 _state = State.Osc;
@@ -230,13 +236,21 @@ internal sealed class AnsiParser
             _csiPrivate = ch;
             return;
         }
-        if (ch is '=' or '!')
+        // Intermediate bytes (0x20-0x2F: cursor shape "CSI 2 SP q", DECSTR "CSI ! p") mark a
+        // sequence that is ignored like the private ones; the final byte still ends it.
+        if (ch is '=' or (>= ' ' and <= '/'))
         {
             _csiPrivate = ch;
             return;
         }
+        if (ch == ':')
+        {
+            _csiSub = true;
+            return;
+        }
         if (ch is >= '0' and <= '9')
         {
+            if (_csiSub) return;   // sub-parameters are skipped, the main parameter stays
             if (_curParam < 0) _curParam = 0;
             _curParam = _curParam * 10 + (ch - '0');
             return;
@@ -245,6 +259,7 @@ internal sealed class AnsiParser
         {
             _params.Add(_curParam < 0 ? -1 : _curParam);
             _curParam = -1;
+            _csiSub = false;
             return;
         }
         // Final byte: commit the current parameter and dispatch. Empty params stay -1 ("default").

@@ -69,6 +69,8 @@ public static class TermInput
         if (string.IsNullOrEmpty(text)) return [];
         // Normalise line endings: the tty expects CR for Enter.
         string normalised = text.Replace("\r\n", "\n").Replace('\n', '\r');
+        // Inside the brackets ESC is dropped, so pasted text can't end the paste early.
+        if (bracketed) normalised = normalised.Replace("\x1b", "");
         string payload = bracketed ? "\x1b[200~" + normalised + "\x1b[201~" : normalised;
         return System.Text.Encoding.UTF8.GetBytes(payload);
     }

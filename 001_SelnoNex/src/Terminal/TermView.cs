@@ -31,8 +31,11 @@ internal sealed class TermView
     public void Feed(byte[] data, int count)
     {
         bool followBottom = ViewOffset == 0;
+        int pushed = _buf.HistoryPushed;
         _parser.Feed(data, count);
+        // Scrolled back, the offset grows by the lines pushed into history so the view stays put.
         if (followBottom) ViewOffset = 0;
+        else ViewOffset += _buf.HistoryPushed - pushed;
         ClampView();
     }
 

@@ -40,6 +40,8 @@ internal sealed class TerminalBuffer
 
     public bool AltScreen => _altActive;
     public int HistoryCount => _history.Count;
+    /// <summary>Lines pushed into history so far, trimmed ones included.</summary>
+    public int HistoryPushed { get; private set; }
 
     public TerminalBuffer(int cols, int rows)
     {
@@ -64,6 +66,8 @@ internal sealed class TerminalBuffer
         cols = Math.Max(20, cols);
         rows = Math.Max(8, rows);
         var next = NewGrid(cols, rows);
+        // While the alternate screen is up, the saved primary grid is resized into a grid of its own.
+        var nextNormal = _altActive ? NewGrid(cols, rows) : next;
         if (_screen != null)
         {
             // Only the overlapping top-left block survives a resize; shrinking drops right-hand
@@ -72,12 +76,15 @@ internal sealed class TerminalBuffer
             int copyCols = Math.Min(cols, Cols);
             for (int y = 0; y < copyRows; y++)
                 for (int x = 0; x < copyCols; x++)
+                {
                     next[y, x] = _screen[y, x];
+                    if (_altActive) nextNormal[y, x] = _normal[y, x];
+                }
         }
         _screen = next;
-        // Resize always rebinds the primary grid to the resized screen; the alternate grid is only
-        // reallocated when its dimensions differ.
-        _normal = _screen;
+        // Resize rebinds the primary grid to the resized screen, or to its resized copy while the
+        // alternate screen is up; the alternate grid is only reallocated when its dimensions differ.
+        _normal = nextNormal;
         if (_alt == null || _alt.GetLength(0) != rows || _alt.GetLength(1) != cols) _alt = NewGrid(cols, rows);
         Cols = cols; Rows = rows;
         // Any scroll region is discarded on resize and reset to the full height.
@@ -317,8 +324,9 @@ internal sealed class TerminalBuffer
         n = Math.Max(1, n);
         for (int i = 0; i < n; i++)
         {
-            // Record the top line in the scrollback before overwriting it.
-            CaptureScrollbackLine(ScrollTop);
+            // Record the top line in the scrollback before overwriting it, when it leaves the top
+            // of the primary screen; alternate-screen and inner-region lines are not history.
+            if (!_altActive && ScrollTop == 0) CaptureScrollbackLine(ScrollTop);
             // Rows outside the scroll region are left as they are.
             for (int y = ScrollTop; y < ScrollBottom; y++) CopyRow(y + 1, y);
             ClearRow(ScrollBottom);
@@ -345,7 +353,8 @@ internal sealed class TerminalBuffer
 
     public void RestoreCursor()
     {
-        CursorX = _savedX; CursorY = _savedY;
+        // A resize since the save may have left the saved row below the grid.
+        CursorX = _savedX; CursorY = Math.Min(_savedY, Rows - 1);
         Fg = _savedFg; Bg = _savedBg;
         Bold = _savedBold; Inverse = _savedInv; Underline = _savedUl;
         CursorVisible = _savedCursorVis;
@@ -387,6 +396,7 @@ internal sealed class TerminalBuffer
             txt.Append(_screen[y, x].Char == '\0' ? ' ' : _screen[y, x].Char);
         }
         _history.Add(row);
+        HistoryPushed++;
         // History is trimmed in bulk, back to 4000 rows, only after it passes 5000, so removal
         // doesn't run on every scrolled line.
         if (_history.Count > 5000) _history.RemoveRange(0, _history.Count - 4000);
