@@ -407,7 +407,8 @@ internal sealed class Workspace : Grid
         }
         catch (Exception ex)
         {
-            if (live.Closed) return;
+            // A connect that Reconnect has replaced fails on its disposed session; that is not news.
+            if (live.Closed || !ReferenceEquals(ssh, live.Ssh)) return;
             live.Tab.Alive = false;
             _tabs.Refresh();
             UpdateStatus("Ошибка · " + ex.Message);

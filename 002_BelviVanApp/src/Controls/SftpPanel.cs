@@ -425,7 +425,8 @@ namespace BelviVan.App.Controls
             // With nothing selected the current directory is copied; otherwise one full path per
             // line.
             string text = sel.Count == 0 ? _cwd : string.Join("\n", sel.Select(f => f.FullName));
-            try { await (TopLevel.GetTopLevel(this)!.Clipboard!).SetTextAsync(text); } catch { }
+            try { await (TopLevel.GetTopLevel(this)!.Clipboard!).SetTextAsync(text); }
+            catch (Exception e) { SetStatus("Ошибка: " + e.Message); return; }
             SetStatus("Путь скопирован");
         }
 

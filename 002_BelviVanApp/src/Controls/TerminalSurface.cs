@@ -293,9 +293,9 @@ internal sealed class TerminalSurface : Control
     private void ResolveColors(TermCell cell, bool sel, bool reverse, out Color fg, out Color bg)
     {
         int fgi = cell.Fg, bgi = cell.Bg;
-        // Cell inverse and screen-wide reverse video each swap colours before selection colours
-        // override both.
-        if (cell.Inverse || reverse)
+        // Cell inverse and screen-wide reverse video each swap colours, so both together cancel out,
+        // before selection colours override both.
+        if (cell.Inverse != reverse)
         {
             var t = fgi; fgi = bgi; bgi = t;
         }

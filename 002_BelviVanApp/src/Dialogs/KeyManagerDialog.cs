@@ -174,8 +174,9 @@ internal sealed class KeyManagerDialog : DialogWindow
     private async Task CopyPublic()
     {
         if (Selected is not { } k || string.IsNullOrEmpty(k.PublicOpenSsh)) return;
-        // Clipboard errors are ignored, and the "copied" message is still shown.
-        try { await Clipboard!.SetTextAsync(k.PublicOpenSsh); } catch { }
+        // A clipboard error takes the place of the "copied" message.
+        try { await Clipboard!.SetTextAsync(k.PublicOpenSsh); }
+        catch (Exception ex) { _info.Text = "Не удалось скопировать ключ: " + ex.Message; return; }
         _info.Text = "Публичный ключ скопирован — вставьте его в ~/.ssh/authorized_keys на сервере.";
     }
 
