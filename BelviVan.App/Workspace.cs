@@ -26,7 +26,7 @@ internal sealed class Workspace : Grid
     private readonly TextBlock _emptyTitle, _emptySub;
     private readonly TextBlock _status;
     private readonly TextBlock _stats;      // time · size · encoding (left of toolbar)
-    private readonly TextBlock _stats2;     // status-bar mirror when toolbar is too narrow
+    private readonly TextBlock _statsMirror;     // status-bar mirror when toolbar is too narrow
     private readonly ComboBox _snippets;
     private readonly Button _recBtn;
     private readonly Border _toolbar;
@@ -116,10 +116,10 @@ internal sealed class Workspace : Grid
         var sb = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto"), Background = Skin.B(Skin.Sidebar) };
         _status = new TextBlock { FontSize = 11.5, Foreground = Skin.B(Skin.Muted), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(14, 0), TextTrimming = Avalonia.Media.TextTrimming.CharacterEllipsis };
         _status.Name = "StatusText";
-        _stats2 = new TextBlock { FontSize = 11.5, Foreground = Skin.B(Skin.Muted), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(14, 0), IsVisible = false };
-        Grid.SetColumn(_stats2, 1);
+        _statsMirror = new TextBlock { FontSize = 11.5, Foreground = Skin.B(Skin.Muted), VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(14, 0), IsVisible = false };
+        Grid.SetColumn(_statsMirror, 1);
         sb.Children.Add(_status);
-        sb.Children.Add(_stats2);
+        sb.Children.Add(_statsMirror);
         var sbBorder = new Border { Child = sb, BorderBrush = Skin.B(Skin.Border), BorderThickness = new Thickness(0, 1, 0, 0) };
         Grid.SetRow(sbBorder, 1);
         Grid.SetColumnSpan(sbBorder, 2);
@@ -158,16 +158,16 @@ internal sealed class Workspace : Grid
             b.MinWidth = w >= need ? 96 : 0;
             b.Padding = new Avalonia.Thickness(w >= need ? 14 : 10, 0);
         }
-        SyncStats2();
+        SyncStatsMirror();
     }
 
-    private void SyncStats2()
+    private void SyncStatsMirror()
     {
-        _stats2.Text = _stats.Text;
-        _stats2.Foreground = _stats.Foreground;
+        _statsMirror.Text = _stats.Text;
+        _statsMirror.Foreground = _stats.Foreground;
         // The status-bar copy is shown only while the toolbar meta line is hidden and there is
         // text, so the stats never appear twice.
-        _stats2.IsVisible = !_stats.IsVisible && !string.IsNullOrEmpty(_stats.Text);
+        _statsMirror.IsVisible = !_stats.IsVisible && !string.IsNullOrEmpty(_stats.Text);
     }
 
     private void RefreshHosts()
@@ -775,16 +775,16 @@ internal sealed class Workspace : Grid
     {
         // #15: живой якорь — ping, размер, кодировка (обновляется при событиях сессии)
         var live = Current();
-        // Stats are cleared for no tab, or a tab that is not alive; SyncStats2 then hides the
+        // Stats are cleared for no tab, or a tab that is not alive; SyncStatsMirror then hides the
         // mirror too.
-        if (live?.Term == null || live.Tab == null || !live.Tab.Alive) { _stats.Text = ""; SyncStats2(); return; }
+        if (live?.Term == null || live.Tab == null || !live.Tab.Alive) { _stats.Text = ""; SyncStatsMirror(); return; }
         var s = live.Term.Surface;
         string ping = live.LatencyMs is long ms ? ms + " ms" : "… ms";
         _stats.Text = ping + "   ·   " + s.Cols + "×" + s.Rows + "   ·   UTF-8";
         // Colour shows latency: unknown is muted, up to 40 ms success, up to 120 ms warning, above
         // that danger.
         _stats.Foreground = Skin.B(!live.LatencyMs.HasValue ? Skin.Muted : live.LatencyMs.Value <= 40 ? Skin.Success : live.LatencyMs.Value <= 120 ? Skin.Warning : Skin.Danger);
-        SyncStats2();
+        SyncStatsMirror();
     }
 
     // ==================== helpers ====================

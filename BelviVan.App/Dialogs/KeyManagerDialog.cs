@@ -50,13 +50,13 @@ internal sealed class KeyManagerDialog : DialogWindow
         right.Children.Add(_info);
 
         var buttons = new Grid { ColumnDefinitions = new ColumnDefinitions("*,12,*"), RowDefinitions = new RowDefinitions("Auto,10,Auto,10,Auto") };
-        void P(Button b, int r, int c) { b.HorizontalAlignment = HorizontalAlignment.Stretch; Grid.SetRow(b, r); Grid.SetColumn(b, c); buttons.Children.Add(b); }
-        P(Skin.Btn("Сгенерировать RSA-4096", () => _ = Generate(), "primary"), 0, 0);
-        P(Skin.Btn("Импорт ключа…", () => _ = Import()), 0, 2);
-        P(Skin.Btn("Копировать public", () => _ = CopyPublic()), 2, 0);
-        P(Skin.Btn("Пароль ключа…", () => _ = ChangePassphrase()), 2, 2);
-        P(Skin.Btn("Переименовать", () => _ = Rename()), 4, 0);
-        P(Skin.Btn("Удалить", () => _ = Delete(), "danger"), 4, 2);
+        void Place(Button b, int r, int c) { b.HorizontalAlignment = HorizontalAlignment.Stretch; Grid.SetRow(b, r); Grid.SetColumn(b, c); buttons.Children.Add(b); }
+        Place(Skin.Btn("Сгенерировать RSA-4096", () => _ = Generate(), "primary"), 0, 0);
+        Place(Skin.Btn("Импорт ключа…", () => _ = Import()), 0, 2);
+        Place(Skin.Btn("Копировать public", () => _ = CopyPublic()), 2, 0);
+        Place(Skin.Btn("Пароль ключа…", () => _ = ChangePassphrase()), 2, 2);
+        Place(Skin.Btn("Переименовать", () => _ = Rename()), 4, 0);
+        Place(Skin.Btn("Удалить", () => _ = Delete(), "danger"), 4, 2);
         right.Children.Add(buttons);
         Grid.SetColumn(right, 2);
         root.Children.Add(right);

@@ -74,14 +74,14 @@ internal sealed class SettingsDialog : DialogWindow
         snipRow.Margin = new Thickness(0, 0, 0, 18);
         var snipInfo = new TextBlock { FontSize = 12, Foreground = Skin.B(Skin.Muted),
             TextWrapping = TextWrapping.Wrap, VerticalAlignment = VerticalAlignment.Center };
-        _snip_info_set(snipInfo);
+        ShowSnippetCount(snipInfo);
         snipRow.Children.Add(snipInfo);
         var snipBtn = Skin.Btn("Сниппеты…", async () =>
         {
             var dlg = new SnippetsDialog(_store);
             // The snippet count is refreshed only when the snippets dialog returns true.
             if (await dlg.ShowDialog<object?>(this) is true)
-                _snip_info_set(snipInfo);
+                ShowSnippetCount(snipInfo);
         });
         snipBtn.HorizontalAlignment = HorizontalAlignment.Stretch;
         Grid.SetColumn(snipBtn, 2);
@@ -167,7 +167,7 @@ internal sealed class SettingsDialog : DialogWindow
         return null;
     }
 
-    private void _snip_info_set(TextBlock snipInfo)
+    private void ShowSnippetCount(TextBlock snipInfo)
     {
         snipInfo.Text = "Команды из выпадающего списка на панели: " +
                         (_store.Vault.Snippets?.Count ?? 0) +

@@ -53,11 +53,11 @@ internal sealed class SnippetsDialog : DialogWindow
         left.Children.Add(_list);
 
         var btns = new Grid { ColumnDefinitions = new ColumnDefinitions("*,10,*"), RowDefinitions = new RowDefinitions("Auto,10,Auto"), Margin = new Thickness(0, 12, 0, 0) };
-        static void rt(Button b, int r, int c, ref Grid btns) { b.HorizontalAlignment = HorizontalAlignment.Stretch; Grid.SetRow(b, r); Grid.SetColumn(b, c); btns.Children.Add(b); }
-        rt(Skin.Btn("+ Добавить", AddNew, "primary"), 0, 0, ref btns);
-        rt(Skin.Btn("Удалить", DeleteSelected, "danger"), 0, 2, ref btns);
-        rt(Skin.Btn("▲  Выше", () => MoveSelected(-1)), 2, 0, ref btns);
-        rt(Skin.Btn("▼  Ниже", () => MoveSelected(+1)), 2, 2, ref btns);
+        static void Place(Button b, int r, int c, Grid btns) { b.HorizontalAlignment = HorizontalAlignment.Stretch; Grid.SetRow(b, r); Grid.SetColumn(b, c); btns.Children.Add(b); }
+        Place(Skin.Btn("+ Добавить", AddNew, "primary"), 0, 0, btns);
+        Place(Skin.Btn("Удалить", DeleteSelected, "danger"), 0, 2, btns);
+        Place(Skin.Btn("▲  Выше", () => MoveSelected(-1)), 2, 0, btns);
+        Place(Skin.Btn("▼  Ниже", () => MoveSelected(+1)), 2, 2, btns);
         left.Children.Add(btns);
         grid.Children.Add(left);
 

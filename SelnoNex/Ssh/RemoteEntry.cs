@@ -1,4 +1,4 @@
-using WinSftpClient = Renci.SshNet.Sftp.ISftpFile;
+using Renci.SshNet.Sftp;
 
 namespace SelnoNex.Ssh;
 
@@ -20,7 +20,7 @@ internal sealed class RemoteEntry
     /// <summary>
     /// Values are copied once; later changes on the server are not reflected.
     /// </summary>
-    public static RemoteEntry From(WinSftpClient f) => new()
+    public static RemoteEntry From(ISftpFile f) => new()
     {
         Name = f.Name,
         FullName = f.FullName,

@@ -77,7 +77,7 @@ internal sealed class AnsiParser
             _utfLen = b < 0xE0 ? 2 : (b < 0xF0 ? 3 : 4);
             _utfNeed = _utfLen - 1;
             // 0xC0/0xC1 (overlong leads) fall outside the range above.
-            _utfCp = b & (TerminalBuffer_MaskFor(_utfLen));
+            _utfCp = b & Utf8LeadMask(_utfLen);
             return;
         }
         switch (_state)
@@ -108,7 +108,7 @@ internal sealed class AnsiParser
     }
 
     // Payload mask for a UTF-8 lead byte, by the length of its sequence.
-    private static int TerminalBuffer_MaskFor(int len) => len == 2 ? 0x1F : (len == 3 ? 0x0F : 0x07);
+    private static int Utf8LeadMask(int len) => len == 2 ? 0x1F : (len == 3 ? 0x0F : 0x07);
 
     private void Ground(byte b)
     {
