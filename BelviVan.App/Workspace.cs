@@ -141,7 +141,7 @@ internal sealed class Workspace : Grid
 
     private void LayoutToolbar()
     {
-        // #16: когда панель слишком узкая, мета-строка прячется, а
+        // Когда панель слишком узкая, мета-строка прячется, а
         // статус-бар зеркалит её (иначе статус/размер разъезжались).
         double w = _toolbar.Bounds.Width;
         int btnCount = _toolButtons.Children.Count;
@@ -204,7 +204,7 @@ internal sealed class Workspace : Grid
         RefreshHosts();
     }
 
-    /// <summary>Скопировать хост (#25): добавляет копию в список хостов.</summary>
+    /// <summary>Скопировать хост: добавляет копию в список хостов.</summary>
     private void DuplicateHost(SshHost host)
     {
         _store.Vault.Hosts.Add(host.Clone());
@@ -212,7 +212,7 @@ internal sealed class Workspace : Grid
         RefreshHosts();
     }
 
-    /// <summary>#27: подтверждение удаления.</summary>
+    /// <summary>Подтверждение удаления.</summary>
     private async Task DeleteHost(SshHost host)
     {
         var ok = await Msg.Show(_win, "Удалить «" + host.DisplayName + "»?", "Хост", yesNo: true, danger: true);
@@ -226,7 +226,7 @@ internal sealed class Workspace : Grid
 
     private void RefreshSnippets()
     {
-        // Изменить сниппеты… прямо в списке (#2): один клик вместо поиска в тулбаре
+        // Изменить сниппеты… прямо в списке: один клик вместо поиска в тулбаре
         _snipBusy = true;
         var items = new List<object> { "Сниппеты…" };
         items.AddRange(_store.Vault.Snippets);
@@ -352,14 +352,14 @@ internal sealed class Workspace : Grid
         // The font size is held at 9 or above.
         live.Term.Surface.ApplyFont(Skin.TerminalFont(s.FontName), Math.Max(9, s.FontSize));
         live.Term.ApplyTheme(theme);
-        live.Term.Surface.ApplyCopySettings(s); // #24/#28
+        live.Term.Surface.ApplyCopySettings(s);
     }
 
     private async void StartConnect(LiveSession live)
     {
         var host = live.Host;
         var key = _store.Vault.FindKey(host.KeyId);
-        // Passphrase-protected key: ask for the passphrase before connecting (#3).
+        // Passphrase-protected key: ask for the passphrase before connecting.
         if (key != null && (host.Auth == AuthKind.PrivateKey || host.Auth == AuthKind.KeyThenPassword) &&
             !await EnsureKeyPassphrase(key))
         {
@@ -446,7 +446,7 @@ internal sealed class Workspace : Grid
         var live = Current();
         if (live == null) return;
         var old = live.Ssh;
-        live.Term.Surface.Connected = false;          // ввод сразу в «не передаётся» (#20)
+        live.Term.Surface.Connected = false;          // ввод сразу в «не передаётся»
         // Dispose of the old session is pushed off the UI thread because it can block; Connected
         // is set false first so keystrokes typed meanwhile are not forwarded.
         _ = Task.Run(() => { try { old?.Dispose(); } catch { } }); // вызывается с UI-потока — Dispose блокирует
@@ -643,7 +643,7 @@ internal sealed class Workspace : Grid
         var defs = live.Area.ColumnDefinitions;
         if (on)
         {
-            // #13: ограничиваем ширину SFTP — терминал не сжимается меньше 360 px
+            // Ограничиваем ширину SFTP — терминал не сжимается меньше 360 px
             double avail = live.Area.Bounds.Width;
             // The SFTP width is kept between 300 and 440 px while leaving about 365 px for
             // terminal plus splitter; for example, at 900 px the panel gets 440, at 700 px it gets
@@ -683,7 +683,7 @@ internal sealed class Workspace : Grid
             live.Recorder.Stop();
             live.Recorder = null;
             UpdateStatus("Record остановлен · " + p);
-            Links.Reveal(p); // #17: показать файл лога
+            Links.Reveal(p); // показать файл лога
         }
         else
         {
@@ -724,7 +724,7 @@ internal sealed class Workspace : Grid
         if (dlg.RelockAfter) _win.Lock();
     }
 
-    /// <summary>#22: экспорт целого .tlr (copy-only) в выбранную папку.</summary>
+    /// <summary>Экспорт целого .tlr (copy-only) в выбранную папку.</summary>
     public async void ExportBackup()
     {
         var storage = _win.StorageProvider;
@@ -773,7 +773,7 @@ internal sealed class Workspace : Grid
 
     private void RefreshStats()
     {
-        // #15: живой якорь — ping, размер, кодировка (обновляется при событиях сессии)
+        // Живой якорь — ping, размер, кодировка (обновляется при событиях сессии)
         var live = Current();
         // Stats are cleared for no tab, or a tab that is not alive; SyncStatsMirror then hides the
         // mirror too.
