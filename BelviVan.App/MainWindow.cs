@@ -184,7 +184,7 @@ public sealed class MainWindow : Window
     {
         // The focused element is looked up in the active owned window first, so edit commands act
         // on dialogs as well as the main window.
-        var focus = (OwnedWindows.FirstOrDefault(w => w.IsActive) ?? (TopLevel)this)
+        var focus = (OwnedWindows.FirstOrDefault(w => w.IsActive) ?? this)
             .FocusManager?.GetFocusedElement();
         if (focus is TextBox tb)
         {

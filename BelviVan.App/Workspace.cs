@@ -687,7 +687,7 @@ internal sealed class Workspace : Grid
         }
         else
         {
-            live.Recorder = new SelnoNex.Core.SessionRecorder();
+            live.Recorder = new SessionRecorder();
             var path = live.Recorder.Start(live.Host.DisplayName);
             UpdateStatus("Record · " + path);
         }
@@ -728,12 +728,12 @@ internal sealed class Workspace : Grid
     public async void ExportBackup()
     {
         var storage = _win.StorageProvider;
-        var file = await storage.SaveFilePickerAsync(new Avalonia.Platform.Storage.FilePickerSaveOptions
+        var file = await storage.SaveFilePickerAsync(new FilePickerSaveOptions
         {
             Title = "Экспорт backup",
             SuggestedFileName = "calvivio-backup.tlr",
             DefaultExtension = "tlr",
-            FileTypeChoices = new[] { new Avalonia.Platform.Storage.FilePickerFileType("Calvivio vault") { Patterns = new[] { "*.tlr" } } },
+            FileTypeChoices = new[] { new FilePickerFileType("Calvivio vault") { Patterns = new[] { "*.tlr" } } },
         });
         var path = file?.TryGetLocalPath();
         if (path == null) return;

@@ -190,7 +190,7 @@ namespace BelviVan.App.Controls
         }
 
         // ---------------------------------------------------------------------
-        // Wiring (called by MainWindow)
+        // Wiring (called by Workspace)
         // ---------------------------------------------------------------------
 
         /// <summary>Attach a connected client; navigates home.</summary>
@@ -482,7 +482,7 @@ namespace BelviVan.App.Controls
             if (_client == null || _op != null) return;
             var sel = SelectedEntries();
             if (sel.Count == 0) return;
-            var provider = ((TopLevel?)Owner)?.StorageProvider;
+            var provider = Owner?.StorageProvider;
             if (provider == null) return;
             var plan = new List<KeyValuePair<RemoteEntry, string>>();
             // A single file gets a save dialog with its own name; several items or any folder go
@@ -514,7 +514,7 @@ namespace BelviVan.App.Controls
         private async Task UploadDialog()
         {
             if (_client == null || _op != null) return;
-            var provider = ((TopLevel?)Owner)?.StorageProvider;
+            var provider = Owner?.StorageProvider;
             if (provider == null) return;
             var files = await provider.OpenFilePickerAsync(new FilePickerOpenOptions
             { Title = "Загрузить в " + _cwd, AllowMultiple = true });
@@ -688,10 +688,7 @@ namespace BelviVan.App.Controls
             icon.VerticalAlignment = VerticalAlignment.Center;
             grid.Children.Add(icon);
             var name = new TextBlock { Text = e.Name, FontSize = 12.5 };
-            name.Foreground = Skin.B(e.IsDirectory ? Skin.Accent : Skin.Text);
-            // Directory names always end up in this fixed colour; it overrides the accent set just
-            // above.
-            if (e.IsDirectory) name.Foreground = Skin.B(Color.FromRgb(0xC4, 0x8C, 0xFF));
+            name.Foreground = e.IsDirectory ? Skin.B(Color.FromRgb(0xC4, 0x8C, 0xFF)) : Skin.B(Skin.Text);
             name.TextTrimming = TextTrimming.CharacterEllipsis;
             name.VerticalAlignment = VerticalAlignment.Center;
             Grid.SetColumn(name, 1);

@@ -161,10 +161,10 @@ internal sealed class TerminalSurface : Control
             // bypasses this.
             if (w < 80 || h < 48) return;
         }
-        // 24 is twice Pad; at least 20 columns and 8 rows are kept. A 824-pixel width with 8-pixel
-        // cells gives 100 columns.
-        var cols = Math.Max(20, (int)((Math.Max(40, w - 24) / _cellW)));
-        var rows = Math.Max(8, (int)((Math.Max(40, h - 24) / _cellH)));
+        // Pad comes off both sides; at least 20 columns and 8 rows are kept. A 824-pixel width with
+        // 8-pixel cells gives 100 columns.
+        var cols = Math.Max(20, (int)(Math.Max(40, w - 2 * Pad) / _cellW));
+        var rows = Math.Max(8, (int)(Math.Max(40, h - 2 * Pad) / _cellH));
 
         // force reports the size to the PTY even when the grid did not change.
         if (View.Resize(cols, rows) || force)

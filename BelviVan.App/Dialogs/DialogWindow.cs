@@ -63,7 +63,8 @@ internal class DialogWindow : Window
     /// dialog closes with true.
     /// </summary>
     protected void Finish(string okText, Func<Task<string?>>? validate, Func<object?>? result = null, bool danger = false)
-    {        Body.Children.Add(_error);
+    {
+        Body.Children.Add(_error);
 
         var row = new Grid { ColumnDefinitions = new ColumnDefinitions("*,16,*"), Margin = new Avalonia.Thickness(0, 8, 0, 0) };
         var cancel = Skin.Btn("Отмена", () => Close(null));

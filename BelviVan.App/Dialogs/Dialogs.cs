@@ -23,7 +23,7 @@ internal sealed class InputDialog : DialogWindow
         // An empty trimmed name is refused before the caller's check runs, so the check always
         // receives a non-empty string.
         Finish("OK", () => { var t = Value; return Task.FromResult(t.Length == 0 ? "Введите имя." : check?.Invoke(t)); },
-            () => (object)Value);
+            () => Value);
         Opened += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
         {
             _box.Focus();
@@ -67,7 +67,7 @@ internal sealed class PassphraseDialog : DialogWindow
             // The check runs on a pool thread, so it must not touch UI controls; it gets the
             // passphrase as a plain copy of the text.
             return check is null ? null : await Task.Run(() => check(p));
-        }, () => (object)(_pass.Text ?? ""));
+        }, () => _pass.Text ?? "");
         FocusOnOpen(_pass, false);
     }
 

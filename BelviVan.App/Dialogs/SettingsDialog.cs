@@ -26,7 +26,7 @@ internal sealed class SettingsDialog : DialogWindow
         _store = store;
         var s = store.Vault.Settings;
         // длинное окно со своей прокруткой: строки не обрезаются
-        SizeToContent = global::Avalonia.Controls.SizeToContent.Manual;
+        SizeToContent = SizeToContent.Manual;
         Height = 820;
         MinHeight = 520;
         CanResize = true;
@@ -44,10 +44,9 @@ internal sealed class SettingsDialog : DialogWindow
 
         // ---- внешность терминала -----------------------------------------
         Body.Children.Add(Skin.Caption("Тема терминала"));
-        var combo = new ComboBox();
-        combo.HorizontalAlignment = HorizontalAlignment.Stretch;
-        combo.ItemsSource = TermThemes.All.ToList();
-        _termTheme = combo;
+        _termTheme = new ComboBox();
+        _termTheme.HorizontalAlignment = HorizontalAlignment.Stretch;
+        _termTheme.ItemsSource = TermThemes.All.ToList();
         _termTheme.SelectedItem = TermThemes.Find(s.TerminalTheme);
         Body.Children.Add(_termTheme);
         _preview = new Border { Height = 38, Margin = new Thickness(0, 10, 0, 16),
