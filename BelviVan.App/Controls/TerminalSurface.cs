@@ -52,7 +52,7 @@ internal sealed class TerminalSurface : Control
     private double _cellW = 8, _cellH = 16;
     private Typeface _face = Typeface.Default, _bold = Typeface.Default;
     private IGlyphTypeface? _glyphs;
-    private readonly Dictionary<char, bool> _onGrid = new();
+    private readonly Dictionary<char, bool> _hasGlyph = new();
     private bool _blink = true;
     private readonly DispatcherTimer _blinkTimer;
     private readonly DispatcherTimer _ptyTimer;
@@ -105,11 +105,11 @@ internal sealed class TerminalSurface : Control
         _face = new Typeface(family, FontStyle.Normal, FontWeight.Regular, FontStretch.Normal);
         _bold = new Typeface(family, FontStyle.Normal, FontWeight.Bold, FontStretch.Normal);
         _glyphs = null;
-        // A typeface without a glyph table leaves _glyphs null, and OnGrid then treats every
+        // A typeface without a glyph table leaves _glyphs null, and HasGlyph then treats every
         // non-ASCII char as missing.
         try { _glyphs = _face.GlyphTypeface; } catch { }
         // Cached glyph lookups belong to the old font and must be dropped.
-        _onGrid.Clear();
+        _hasGlyph.Clear();
         // Cell width is averaged over 100 characters to reduce rounding; at 8.25 px each the probe
         // measures 825.
         var probe = Text(new string('X', 100), _face, Brushes.White);
@@ -180,10 +180,10 @@ internal sealed class TerminalSurface : Control
     /// Reports whether the font has a glyph for the char; ASCII below 127 is assumed present and
     /// others are cached per char.
     /// </summary>
-    private bool OnGrid(char ch)
+    private bool HasGlyph(char ch)
     {
         if (ch < 127) return true;
-        if (_onGrid.TryGetValue(ch, out var v)) return v;
+        if (_hasGlyph.TryGetValue(ch, out var v)) return v;
         v = false;
         try
         {
@@ -191,7 +191,7 @@ internal sealed class TerminalSurface : Control
             if (_glyphs != null && _glyphs.TryGetGlyph(ch, out var g) && g != 0) v = true;
         }
         catch { }
-        _onGrid[ch] = v;
+        _hasGlyph[ch] = v;
         return v;
     }
 
@@ -243,7 +243,7 @@ internal sealed class TerminalSurface : Control
                         // Continuation cells of wide characters are skipped; their lead cell has
                         // already drawn the glyph.
                         if (tc.Cont) close = true;
-                        else if (tc.Low != 0 || !OnGrid(tc.Char == '\0' ? ' ' : tc.Char)) close = true;
+                        else if (tc.Low != 0 || !HasGlyph(tc.Char == '\0' ? ' ' : tc.Char)) close = true;
                     }
                     if (close)
                     {
